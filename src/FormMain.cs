@@ -502,7 +502,7 @@ namespace WeiShopClient
             Program.MyLogP.WriteLog(0, " 总共：" + files.Length + "张图片");
             foreach (var itemFiles in files)
             {
-                string[] strpath = itemFiles.Split('\\');
+                string[] strpath = itemFiles.Split('\\', '/');
                 fileName = this.ShopID + "\\" + strpath[strpath.Length - 1];
 
                 FileInfo f = new FileInfo(itemFiles);
