@@ -894,7 +894,7 @@ namespace WeiShopClient
                             if (returnValueFile == SheetFlow)
                             {
                                 Program.MyLogP.WriteLog(0, " 审核订单细号：" + mrow["vc_id"].ToString());
-                                dbControl.UpdateOrderMain(mrow["vc_id"].ToString());
+                                dbControl.UpdateOrderMain(newtime);
                                 
                                 if (ws.SynchOrderOK(mrow["vc_id"].ToString()))
                                 {
@@ -904,8 +904,8 @@ namespace WeiShopClient
                             else
                             {
                                 Program.MyLogP.WriteLog(0, " <--回滚<--" + mrow["vc_id"].ToString());
-                                dbControl.DeleteOrderMain(mrow["vc_id"].ToString());
-                                dbControl.DeleteOrderEnum(mrow["vc_id"].ToString());
+                                dbControl.DeleteOrderMain(newtime);
+                                dbControl.DeleteOrderEnum(newtime);
                             }
                         }
                     }

@@ -191,7 +191,7 @@ namespace WeiShopClient
             parameters[0].Value = "1";
             parameters[1].Value = "1001";
             parameters[2].Value = DateTime.Now;
-            parameters[3].Value = sheet_no.Substring(2, sheet_no.Length - 2);
+            parameters[3].Value = sheet_no;
             object obj = dbClass.GetSingle(strSql.ToString(), parameters);
             if (obj == null)
             {
@@ -245,7 +245,7 @@ namespace WeiShopClient
             strSql.Append(" where sheet_no=@sheet_no");
             SqlParameter[] parameters ={
 					new SqlParameter("@sheet_no", SqlDbType.VarChar,30)};
-            parameters[0].Value = sheet_no.Substring(2, sheet_no.Length - 2);
+            parameters[0].Value = sheet_no;
             object obj = dbClass.GetSingle(strSql.ToString(), parameters);
             if (obj == null)
             {
@@ -266,7 +266,7 @@ namespace WeiShopClient
             strSql.Append(" where sheet_no=@sheet_no");
             SqlParameter[] parameters ={
 					new SqlParameter("@sheet_no", SqlDbType.VarChar,30)};
-            parameters[0].Value = sheet_no.Substring(2, sheet_no.Length - 2);
+            parameters[0].Value = sheet_no;
             object obj = dbClass.GetSingle(strSql.ToString(), parameters);
             if (obj == null)
             {
