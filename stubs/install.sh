@@ -8,5 +8,5 @@ command -v pg_ctlcluster >/dev/null || need+=(postgresql)
 command -v gcc >/dev/null || need+=(gcc)
 if ((${#need[@]})); then
   apt-get update -q
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends "${need[@]}" ca-certificates-mono
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends "${need[@]}"
 fi
