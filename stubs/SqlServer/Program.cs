@@ -27,7 +27,6 @@ class Session
     // Chinese_PRC_CI_AS: LCID 0x0804 with IgnoreCase, IgnoreWidth and IgnoreKana; VARCHAR is code page 936.
     static readonly byte[] Collation = { 0x04, 0x08, 0xD0, 0x00, 0x00 };
     static readonly Encoding Gbk = Encoding.GetEncoding(936);
-    static readonly Dictionary<string, string> IdentityColumns = new();
 
     readonly TcpClient client;
     readonly NetworkStream net;
@@ -299,14 +298,9 @@ class Session
 
     string IdentityColumn(string table)
     {
-        lock (IdentityColumns)
-        {
-            if (IdentityColumns.TryGetValue(table, out var column)) return column;
-            using var cmd = new NpgsqlCommand("SELECT attname FROM pg_attribute WHERE attrelid = to_regclass(@t) AND attidentity <> ''", pg);
-            cmd.Parameters.AddWithValue("t", table);
-            column = cmd.ExecuteScalar() as string;
-            return IdentityColumns[table] = column;
-        }
+        using var cmd = new NpgsqlCommand("SELECT attname FROM pg_attribute WHERE attrelid = to_regclass(@t) AND attidentity <> '' AND NOT attisdropped", pg);
+        cmd.Parameters.AddWithValue("t", table);
+        return cmd.ExecuteScalar() as string;
     }
 
     static object AsText(object value) => value switch
