@@ -113,7 +113,7 @@ namespace WeiShopClient.Tests
         public static void WaitForThreadEnd(int ended)
         {
             WaitFor(() => Count(Program.MyLogP.LogString, "线程终止运行") > ended);
-            Thread.Sleep(500);
+            Thread.Sleep(1500);
         }
 
         public static int Count(string text, string part)
