@@ -6,7 +6,8 @@ command -v mono >/dev/null || need+=(mono-complete)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 command -v pg_ctlcluster >/dev/null || need+=(postgresql)
 command -v gcc >/dev/null || need+=(gcc)
+[[ -n $(fc-list :lang=zh 2>/dev/null) ]] || need+=(fonts-dejavu-core fonts-droid-fallback)
 if ((${#need[@]})); then
   apt-get update -q
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends "${need[@]}"
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${need[@]}"
 fi
