@@ -42,8 +42,8 @@ namespace WeiShopClient
         }
         #endregion
 
-        #region ## 保存参数 ##
-        public static void setPara(string domain, string companyNo, string psd, string db, string login)
+        #region ## 读取文件 ##
+        private static string[] readPara()
         {
             string[] paras = { "", "", "", "", "" };
             if (File.Exists(FILE_NAME))
@@ -51,6 +51,14 @@ namespace WeiShopClient
                 string[] lines = File.ReadAllLines(FILE_NAME);
                 Array.Copy(lines, paras, Math.Min(lines.Length, paras.Length));
             }
+            return paras;
+        }
+        #endregion
+
+        #region ## 保存参数 ##
+        public static void setPara(string domain, string companyNo, string psd, string db, string login)
+        {
+            string[] paras = readPara();
             string[] values = { domain, companyNo, psd, db, login };
             for (int i = 0; i < values.Length; i++)
             {
@@ -70,9 +78,7 @@ namespace WeiShopClient
             {
                 return false;
             }
-            string[] paras = { "", "", "", "", "" };
-            string[] lines = File.ReadAllLines(FILE_NAME);
-            Array.Copy(lines, paras, Math.Min(lines.Length, paras.Length));
+            string[] paras = readPara();
             for (int i = 0; i < paras.Length; i++)
             {
                 paras[i] = strUncrypt(paras[i]);

@@ -6,8 +6,9 @@ top=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build -v q -nologo "$top/src/WeiShopClient.csproj" >/dev/null
 cd "$top/src/bin/Debug/net48"
 if [[ ! -f WeiShopClient.cfg ]]; then
-  company=$(sed -n 's/.*"company": *"\([^"]*\)".*/\1/p' "${WEISHOP_DATA:-$top/stubs/WeiShopServer/data}/merchant.json")
-  password=$(sed -n 's/.*"password": *"\([^"]*\)".*/\1/p' "${WEISHOP_DATA:-$top/stubs/WeiShopServer/data}/merchant.json")
+  merchant=${WEISHOP_DATA:-$top/stubs/WeiShopServer/data}/merchant.json
+  company=$(sed -n 's/.*"company": *"\([^"]*\)".*/\1/p' "$merchant")
+  password=$(sed -n 's/.*"password": *"\([^"]*\)".*/\1/p' "$merchant")
   csharp -e 'var t = System.Reflection.Assembly.LoadFrom("WeiShopClient.exe").GetType("WeiShopClient.GetParamter");
     System.Func<string, object> e = s => t.GetMethod("strEncrypt").Invoke(null, new object[] { s });
     t.GetMethod("setPara").Invoke(null, new object[] { e("127.0.0.1:'"${WEB_PORT:-18080}"'"), e("'"$company"'"), e("'"$password"'"),

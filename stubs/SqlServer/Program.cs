@@ -54,7 +54,7 @@ class Session
                 {
                     case 0x12: Send(PreLogin()); break;
                     case 0x10: if (!Login(data)) return; break;
-                    case 0x01: Batch(Encoding.Unicode.GetString(data, AllHeadersLength(data), data.Length - AllHeadersLength(data))); break;
+                    case 0x01: Batch(Encoding.Unicode.GetString(data[AllHeadersLength(data)..])); break;
                     case 0x03: Rpc(data); break;
                     case 0x06: var w = new Tds(); w.Done(0xFD, 0x20, 0); Send(w); break;
                     default: throw new NotSupportedException("TDS packet type " + type);
