@@ -252,6 +252,11 @@ namespace WeiShopClient
 
         private void Log_OntempChange(Object sender, EventArgs e)
         {
+            if (this.textBox4.InvokeRequired)
+            {
+                this.textBox4.BeginInvoke(new EventHandler(Log_OntempChange), sender, e);
+                return;
+            }
             this.textBox4.Text = Program.MyLogP.LogString;
         }
 
