@@ -1442,7 +1442,7 @@ namespace WeiShopClient
                                 }
 
                                 //修改后接收到的字符串
-                                if (index_updateRow != "" && dts.Rows.Count == accept_JA_rows.Count)
+                                if (index_updateRow != "" && dts.Rows.Count == accept_JA_rows.Count && mrow["app_sign"].ToString() != "1")
                                 {
                                     Program.MyLogP.WriteLog(0, " 采购数量修改");
                                     index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            
@@ -1473,7 +1473,7 @@ namespace WeiShopClient
                                 }
 
                                 //修改后接收到的字符串
-                                if (index_updateRow == "" && dts.Rows.Count != accept_JA_rows.Count)
+                                if (index_updateRow == "" && dts.Rows.Count != accept_JA_rows.Count && mrow["app_sign"].ToString() != "1")
                                 {
                                     Program.MyLogP.WriteLog(0, " 采购数量删除了部分");
                                     index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            
@@ -1504,7 +1504,7 @@ namespace WeiShopClient
                                 }
 
                                 //修改后接收到的字符串
-                                if (index_updateRow != "" && dts.Rows.Count != accept_JA_rows.Count)
+                                if (index_updateRow != "" && dts.Rows.Count != accept_JA_rows.Count && mrow["app_sign"].ToString() != "1")
                                 {
                                     Program.MyLogP.WriteLog(0, " 采购数量删除了部分 采购数量修改");
                                     index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            

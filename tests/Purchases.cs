@@ -85,6 +85,12 @@ namespace WeiShopClient.Tests
             Assert.DoesNotContain("SynchAuditStockUpdate", calls);
             Assert.Contains("SynchAuditStockOK(vc_accept={\"rows\":[", calls);
             Assert.Contains("vc_GUID=PO00AUD1)", calls);
+
+            Shop.Sql("update u_cg_order_enum set sub_qty = 7 where sheet_no=@p0 and item_no=@p1", "PO00AUD1", "P1");
+            calls = Audit("PO00AUD1");
+            Assert.Equal(1, Shop.Count(calls, "SynchAuditStockUpdate"));
+            Assert.Contains("\"send_qty\": \"7.00\"", calls);
+            Assert.True(calls.IndexOf("status=6)") < calls.IndexOf("SynchAuditStockOK"));
         }
 
         [Fact]
