@@ -403,88 +403,96 @@ namespace WeiShopClient
         /// </summary>
         private void CrossThreadUploadData()
         {
-            uploadImg();
-
-            string CMD = "";
-            string RETURN_CODE = "";
-
-
             SqlConnection con = new SqlConnection();
-            con = dbClass.dbConnect("", ref CMD);
-
-            SqlDataAdapter adapter = new SqlDataAdapter("select * from " + Program.DB_TABLE_NAME + " where display_flag<>0 and display_flag<>4 and left(cast(isnull(eshop_integral,0) as varchar(20)),1) = '0'", con); 
-
-
-            if (con.State == ConnectionState.Closed) con.Open();
-            DataSet dsTemp = new DataSet();
-            adapter.Fill(dsTemp);
-            con.Close();
-            int mainRow = dsTemp.Tables[0].Rows.Count;
-            if (mainRow <= 500)
+            try
             {
-                dsTemp = ForamtJosn(dsTemp);
-                Program.MyLogP.WriteLog(0, " 共计" + mainRow + "条商品数据，数据上传中！请稍等。。。");
-                AddCookie(ref UploadService);
-                RETURN_CODE = UploadService.UpData(dsTemp, "1");
-                Program.MyLogP.WriteLog(0, " 商品返回信息：" + RETURN_CODE);
-            }
-            else
-            {
-                Program.MyLogP.WriteLog(0, "数据量过大，分步上传中。。。");
-                int page = 0;
-                if(mainRow%500==0)
+                uploadImg();
+
+                string CMD = "";
+                string RETURN_CODE = "";
+
+
+                con = dbClass.dbConnect("", ref CMD);
+
+                SqlDataAdapter adapter = new SqlDataAdapter("select * from " + Program.DB_TABLE_NAME + " where display_flag<>0 and display_flag<>4 and left(cast(isnull(eshop_integral,0) as varchar(20)),1) = '0'", con); 
+
+
+                if (con.State == ConnectionState.Closed) con.Open();
+                DataSet dsTemp = new DataSet();
+                adapter.Fill(dsTemp);
+                con.Close();
+                int mainRow = dsTemp.Tables[0].Rows.Count;
+                if (mainRow <= 500)
                 {
-                    page = mainRow / 500;
+                    dsTemp = ForamtJosn(dsTemp);
+                    Program.MyLogP.WriteLog(0, " 共计" + mainRow + "条商品数据，数据上传中！请稍等。。。");
+                    AddCookie(ref UploadService);
+                    RETURN_CODE = UploadService.UpData(dsTemp, "1");
+                    Program.MyLogP.WriteLog(0, " 商品返回信息：" + RETURN_CODE);
                 }
                 else
                 {
-                    page = mainRow / 500 + 1;
-                }
-                for(int i=0;i<page;i++)
-                {
-                    int j = 500 * i;
-                    string sqlText = "select top 500 * from (select * from " + Program.DB_TABLE_NAME + " where  display_flag<>0 and display_flag<>4 and left(cast(isnull(eshop_integral,0) as varchar(20)),1) = '0')table_a where  item_no not in (select top " + j + " item_no from (select * from " + Program.DB_TABLE_NAME + " where  display_flag<>0 and display_flag<>4 and left(cast(isnull(eshop_integral,0) as varchar(20)),1) = '0')table_b)";
-                    SqlDataAdapter adap = new SqlDataAdapter(sqlText, con);
-
-                    con.Open();
-                    DataSet dss = new DataSet();
-                    adap.Fill(dss);
-                    con.Close();
-                    dss = ForamtJosn(dss);
-
-                    DataTable dt = dss.Tables[0];
-
-                    if (i == (page-1))
+                    Program.MyLogP.WriteLog(0, "数据量过大，分步上传中。。。");
+                    int page = 0;
+                    if(mainRow%500==0)
                     {
-                        Program.MyLogP.WriteLog(0, "上传" + (500 * i + 1) + "到" + mainRow + "商品数据，数据上传中！请稍等。。。");
+                        page = mainRow / 500;
                     }
                     else
                     {
-                        Program.MyLogP.WriteLog(0, "上传" + (500 * i + 1) + "到" + (500 * (i + 1)) + "商品数据，数据上传中！请稍等。。。");
+                        page = mainRow / 500 + 1;
                     }
-                    
-                    if (i == 0)
+                    for(int i=0;i<page;i++)
                     {
-                        AddCookie(ref UploadService);
-                        RETURN_CODE = UploadService.UpData(dss, "1");
-                    }
-                    else
-                    {
-                        AddCookie(ref UploadService);
-                        RETURN_CODE = UploadService.UpData(dss, "");
-                    }
-                    Program.MyLogP.WriteLog(0, "商品返回信息：" + RETURN_CODE);
+                        int j = 500 * i;
+                        string sqlText = "select top 500 * from (select * from " + Program.DB_TABLE_NAME + " where  display_flag<>0 and display_flag<>4 and left(cast(isnull(eshop_integral,0) as varchar(20)),1) = '0')table_a where  item_no not in (select top " + j + " item_no from (select * from " + Program.DB_TABLE_NAME + " where  display_flag<>0 and display_flag<>4 and left(cast(isnull(eshop_integral,0) as varchar(20)),1) = '0')table_b)";
+                        SqlDataAdapter adap = new SqlDataAdapter(sqlText, con);
+
+                        con.Open();
+                        DataSet dss = new DataSet();
+                        adap.Fill(dss);
+                        con.Close();
+                        dss = ForamtJosn(dss);
+
+                        DataTable dt = dss.Tables[0];
+
+                        if (i == (page-1))
+                        {
+                            Program.MyLogP.WriteLog(0, "上传" + (500 * i + 1) + "到" + mainRow + "商品数据，数据上传中！请稍等。。。");
+                        }
+                        else
+                        {
+                            Program.MyLogP.WriteLog(0, "上传" + (500 * i + 1) + "到" + (500 * (i + 1)) + "商品数据，数据上传中！请稍等。。。");
+                        }
                     
+                        if (i == 0)
+                        {
+                            AddCookie(ref UploadService);
+                            RETURN_CODE = UploadService.UpData(dss, "1");
+                        }
+                        else
+                        {
+                            AddCookie(ref UploadService);
+                            RETURN_CODE = UploadService.UpData(dss, "");
+                        }
+                        Program.MyLogP.WriteLog(0, "商品返回信息：" + RETURN_CODE);
+                    
+                    }
                 }
+                DataSet dss1 = new DataSet();
+                string strsql = "SELECT class_name = space((len(item_class) - 2) * 2) + class_name,item_class,class_data,sale_price_rate,vip_price_rate,pf_price_rate,price_type FROM u_goods_class WHERE item_class <> '0' AND len ( item_class ) =( 0 + 2 ) ORDER BY item_class ASC";
+                adapter = new SqlDataAdapter(strsql, dbClass.dbConnect("", ref CMD));
+                adapter.Fill(dss1);
+                //引用webserice 将dataset数据传给web服务器
+                Program.MyLogP.WriteLog(0, " 共计" + dss1.Tables[0].Rows.Count + "条分类数据，数据上传中！请稍等。。。");
+                RETURN_CODE = UploadService.UpTypeData(dss1);
+                Program.MyLogP.WriteLog(0, " 分类返回信息：" + RETURN_CODE);
             }
-            DataSet dss1 = new DataSet();
-            string strsql = "SELECT class_name = space((len(item_class) - 2) * 2) + class_name,item_class,class_data,sale_price_rate,vip_price_rate,pf_price_rate,price_type FROM u_goods_class WHERE item_class <> '0' AND len ( item_class ) =( 0 + 2 ) ORDER BY item_class ASC";
-            adapter = new SqlDataAdapter(strsql, dbClass.dbConnect("", ref CMD));
-            adapter.Fill(dss1);
-            //引用webserice 将dataset数据传给web服务器
-            Program.MyLogP.WriteLog(0, " 共计" + dss1.Tables[0].Rows.Count + "条分类数据，数据上传中！请稍等。。。");
-            RETURN_CODE = UploadService.UpTypeData(dss1);
-            Program.MyLogP.WriteLog(0, " 分类返回信息：" + RETURN_CODE);
+            catch (Exception ex)
+            {
+                con.Close();
+                Program.MyLogP.WriteLog(0, " 上传数据出错：" + ex.Message);
+            }
 
 
             this.button4.Enabled = true;
@@ -639,7 +647,7 @@ namespace WeiShopClient
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 dNum += 1;
-                Regex r = new Regex("(?<=" + dr["item_barcode"].ToString() + "_).\\d*");
+                Regex r = new Regex("(?<=/" + Regex.Escape(dr["item_barcode"].ToString()) + "_).\\d*");
                 var results = r.Matches(IMGNAME);
                 int num = -1;
                 string str = "/mall/imgs/nophoto.jpg";
@@ -921,7 +929,7 @@ namespace WeiShopClient
             }
             catch (Exception ee)
             {
-                Program.MyLogP.WriteLog(0, " 线上同步标志位修改成功！" + ee.Message);
+                Program.MyLogP.WriteLog(0, " 同步线上订单出错：" + ee.Message);
             }
         }
 
@@ -1637,8 +1645,9 @@ namespace WeiShopClient
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Program.MyLogP.WriteLog(0, " 审核采购单出错：" + ex.Message);
             }
 
         }
@@ -1686,7 +1695,14 @@ namespace WeiShopClient
 
         private void ThreadTrime()
         {
-            ws.InsetLoginTrim(Program.SY_SCOMPANYNO,Program.SY_PSD,Dns.GetHostName());
+            try
+            {
+                ws.InsetLoginTrim(Program.SY_SCOMPANYNO,Program.SY_PSD,Dns.GetHostName());
+            }
+            catch (Exception ex)
+            {
+                Program.MyLogP.WriteLog(0, " 同步登录时间出错：" + ex.Message);
+            }
         }
 
         /// <summary>
@@ -1711,25 +1727,31 @@ namespace WeiShopClient
         /// </summary>
         private void getOrderId()
         {
-            DataTable dt = null;
-            if (this.SynchronizationTime != null)
+            try
             {
-                string getOrderIdText = dbClass.dbGetQuery(Program.DB_DBNAME, "select sheet_no,app_date from dbo.u_pf_order_main where app_sign='1'  and memo not like '%确认收货%' and memo<>'' and  app_date<>'' and app_date>'" + this.SynchronizationTime + "' order by app_date", ref dt);
-            }
-            else
-            {
-                string getOrderIdText = dbClass.dbGetQuery(Program.DB_DBNAME, "select sheet_no,app_date from dbo.u_pf_order_main where app_sign='1'  and memo not like '%确认收货%' and memo<>'' and  app_date<>'' order by app_date", ref dt);
-            }
+                DataTable dt = null;
+                if (this.SynchronizationTime != null)
+                {
+                    string getOrderIdText = dbClass.dbGetQuery(Program.DB_DBNAME, "select sheet_no,app_date from dbo.u_pf_order_main where app_sign='1'  and memo not like '%确认收货%' and memo<>'' and  app_date<>'' and app_date>'" + this.SynchronizationTime + "' order by app_date", ref dt);
+                }
+                else
+                {
+                    string getOrderIdText = dbClass.dbGetQuery(Program.DB_DBNAME, "select sheet_no,app_date from dbo.u_pf_order_main where app_sign='1'  and memo not like '%确认收货%' and memo<>'' and  app_date<>'' order by app_date", ref dt);
+                }
 
-            if (dt.Rows.Count > 0)
-            {
-                DateTime strDateTime = Convert.ToDateTime(dt.Rows[dt.Rows.Count-1]["app_date"]);
-                this.SynchronizationTime = strDateTime.ToString("yyyy-MM-dd HH:mm:ss.fff");
-                Program.MyLogP.WriteLog(0, " 开始同步已发货订单");
-                string returnConten = ws.SynchronizationOrder(dt);
-                Program.MyLogP.WriteLog(0, " 同步已发货订单结束：" + returnConten);
+                if (dt.Rows.Count > 0)
+                {
+                    DateTime strDateTime = Convert.ToDateTime(dt.Rows[dt.Rows.Count-1]["app_date"]);
+                    Program.MyLogP.WriteLog(0, " 开始同步已发货订单");
+                    string returnConten = ws.SynchronizationOrder(dt);
+                    this.SynchronizationTime = strDateTime.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                    Program.MyLogP.WriteLog(0, " 同步已发货订单结束：" + returnConten);
+                }
             }
-
+            catch (Exception ex)
+            {
+                Program.MyLogP.WriteLog(0, " 同步已发货订单出错：" + ex.Message);
+            }
 
         }
         /// <summary>

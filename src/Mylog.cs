@@ -22,7 +22,7 @@ namespace WeiShopClient
             set {
                 bool changed = LogString != value;
                 LogString = value;
-                if (changed)
+                if (changed && _OntempChange != null)
                 {
                     //触发事件
                     _OntempChange(this, new EventArgs());

@@ -51,6 +51,10 @@ namespace WeiShopClient.Tests
             {
                 Program.MyLogP.OntempChange -= listener;
             }
+
+            var unheard = new Mylog();
+            unheard.WriteLog(0, " 无人收听");
+            Assert.Contains(" 无人收听", unheard.LogString);
         }
     }
 }

@@ -41,6 +41,9 @@ namespace WeiShopClient.Tests
             Assert.Contains("SynchOrderOK(vc_id=WX-O1)", calls);
             Assert.Contains("UpdateOrderID(sheet_no=" + sheet + ", vc_id=WX-O1)", calls);
             Assert.Equal("[]", System.IO.File.ReadAllText(System.IO.Path.Combine(Shop.Data, "orders.json")));
+
+            Shop.Unreachable(() => Shop.Call(Shop.Form, "ThreadSynch"));
+            Assert.Contains(" 同步线上订单出错：", Program.MyLogP.LogString);
         }
 
         [Fact]
@@ -82,7 +85,7 @@ namespace WeiShopClient.Tests
             }
         }
 
-        // Job 18: approved orders with a memo, not yet received, newer than the last sent, go to the shop once.
+        // Job 18: approved orders with a memo, not yet received, newer than the last sent, go to the shop once; while it can't be reached, they wait.
         [Fact]
         public void ShippedOrders()
         {
@@ -97,6 +100,13 @@ namespace WeiShopClient.Tests
             mark = Shop.Mark();
             Shop.Call(Shop.Form, "getOrderId");
             Assert.DoesNotContain("SynchronizationOrder(", Shop.CallsSince(mark));
+
+            Shop.Sql("insert into u_pf_order_main (sheet_no, app_sign, memo, app_date) values (@p0, '1', @p1, @p2)", "SS00SHIP3", "顺丰", "2099-01-02 10:00:00.000");
+            Shop.Unreachable(() => Shop.Call(Shop.Form, "getOrderId"));
+            Assert.Contains(" 同步已发货订单出错：", Program.MyLogP.LogString);
+            mark = Shop.Mark();
+            Shop.Call(Shop.Form, "getOrderId");
+            Assert.Contains("SS00SHIP3", Shop.CallsSince(mark));
         }
 
         // Job 19: a receipt marks the POS order 确认收货 and is confirmed to the shop.
@@ -111,7 +121,7 @@ namespace WeiShopClient.Tests
             Assert.Contains("SynchOrderOK(vc_id=SS00RECV1)", Shop.CallsSince(mark));
         }
 
-        // Job 20: the keep-alive reaches the shop; the trial answer stops the thread and turns 同步商品/系统配置 off.
+        // Job 20: the keep-alive reaches the shop, or logs why not; the trial answer stops the thread and turns 同步商品/系统配置 off.
         [Fact]
         public void KeepAliveAndTrialCheck()
         {
@@ -126,6 +136,9 @@ namespace WeiShopClient.Tests
             Assert.False(form.ISRUNING);
             Assert.False(Shop.Field<System.Windows.Forms.Button>(form, "button2").Enabled);
             Assert.False(Shop.Field<System.Windows.Forms.Button>(form, "button3").Enabled);
+
+            Shop.Unreachable(() => Shop.Call(form, "ThreadTrime"));
+            Assert.Contains(" 同步登录时间出错：", Program.MyLogP.LogString);
         }
     }
 }

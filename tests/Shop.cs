@@ -174,6 +174,21 @@ namespace WeiShopClient.Tests
             }
         }
 
+        // Runs an action while the shop's web service can't be reached.
+        public static void Unreachable(Action action)
+        {
+            string url = Form.ws.Url;
+            Form.ws.Url = "http://127.0.0.1:1/WebService/WebService.asmx";
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Form.ws.Url = url;
+            }
+        }
+
         // Queues one command and runs the member thread's pass over it; the answer it sent back.
         public static string Command(string guid, string cmd, string send, string accept = "")
         {
