@@ -177,15 +177,16 @@ namespace WeiShopClient.Tests
         // Runs an action while the shop's web service can't be reached.
         public static void Unreachable(Action action)
         {
-            string url = Form.ws.Url;
-            Form.ws.Url = "http://127.0.0.1:1/WebService/WebService.asmx";
+            var ws = Form.ws;
+            string url = ws.Url;
+            ws.Url = "http://127.0.0.1:1/WebService/WebService.asmx";
             try
             {
                 action();
             }
             finally
             {
-                Form.ws.Url = url;
+                ws.Url = url;
             }
         }
 
