@@ -12,7 +12,11 @@ run=$here/.run
 mkdir -p "$run" "$WEISHOP_DATA"
 
 version=$(ls /etc/postgresql | sort -n | tail -n 1)
-pg_ctlcluster "$version" main start 2>/dev/null || true
+if ! pg_ctlcluster "$version" main status >/dev/null 2>&1; then
+  # a socket lock left by a killed server may name a PID that another process has now
+  rm -f /var/run/postgresql/.s.PGSQL.*.lock
+  pg_ctlcluster "$version" main start
+fi
 until su postgres -c "psql -qAtc 'select 1'" >/dev/null 2>&1; do sleep 1; done
 su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'postgres'\""
 if [[ ${1:-} == --fresh ]]; then
