@@ -11,7 +11,7 @@ namespace WeiShopClient.Tests
                 vip_no, dispno, "李四", "pw", weixin, "0001");
         }
 
-        // Jobs 5 and 6: a supplier signs in with its number and password, then is found by its WeChat id.
+        // A supplier signs in with its number and password, then is found by its WeChat id.
         [Fact]
         public void SupplierLoginAndQuery()
         {
@@ -21,7 +21,7 @@ namespace WeiShopClient.Tests
             Assert.Equal("{\"vip_no\":\"S01\",\"vip_name\":\"一号供应商\"}", Shop.Command("sup-2", "QUERY_SUPPLIER", "wx-s1"));
         }
 
-        // Job 7: a member found by its WeChat id, with its balances.
+        // A member found by its WeChat id, with its balances.
         [Fact]
         public void MemberQuery()
         {
@@ -33,7 +33,7 @@ namespace WeiShopClient.Tests
             Assert.EndsWith("\"d_ye\":\"30.0000\",\"d_zsye\":\"\",\"d_flye\":\"\",\"d_lqye\":\"\",\"d_hyjf\":\"8.0000\"}", answer);
         }
 
-        // Job 8: a member binds its WeChat id with its card number and web password.
+        // A member binds its WeChat id with its card number and web password.
         [Fact]
         public void MemberBindsWeChat()
         {
@@ -54,7 +54,7 @@ namespace WeiShopClient.Tests
             Assert.Equal(0, Shop.Query("select 1 from u_mem_msg where vip_bytxt1=@p0 union select 1 from u_supply_msg where sup_user=@p0", "wx-x").Rows.Count);
         }
 
-        // Job 9: a new member with the next number, its pinyin code and the shop's member type; a known WeChat id is refused.
+        // A new member with the next number, its pinyin code and the shop's member type; a known WeChat id is refused.
         [Fact]
         public void MemberRegistration()
         {
@@ -72,7 +72,7 @@ namespace WeiShopClient.Tests
             Assert.Equal(1, Shop.Query("select 1 from u_mem_msg where vip_bytxt1=@p0", "wx-reg").Rows.Count);
         }
 
-        // Jobs 10 and 11: a recharge, then an online payment that answers the new balances.
+        // A recharge, then an online payment that answers the new balances.
         [Fact]
         public void MemberRechargeAndPayment()
         {
@@ -103,7 +103,7 @@ namespace WeiShopClient.Tests
             }
         }
 
-        // Job 12: phone and address updated.
+        // Phone and address updated.
         [Fact]
         public void MemberUpdate()
         {
@@ -114,7 +114,7 @@ namespace WeiShopClient.Tests
             Assert.Equal("人民路5号", row[1]);
         }
 
-        // Jobs 13 and 14: the branch's stock of the supplier's goods, and the branches with 4-character numbers.
+        // The branch's stock of the supplier's goods, and the branches with 4-character numbers.
         [Fact]
         public void BranchStockAndBranchList()
         {

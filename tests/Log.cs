@@ -6,7 +6,7 @@ namespace WeiShopClient.Tests
 {
     public class LogTests
     {
-        // Job 22: each step logged newest first and shown at once; the window hides when resized, the tray brings it back.
+        // Each step logged newest first and shown at once; the window hides when resized, the tray brings it back.
         [Fact]
         public void LogWindowAndTray()
         {

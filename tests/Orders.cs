@@ -20,7 +20,7 @@ namespace WeiShopClient.Tests
         const string Rows = "{\"vc_item_no\":\"I1\",\"vc_barcode\":\"6901\",\"vc_unit\":\"瓶\",\"i_quantity\":\"2\",\"d_price_org\":\"10\",\"d_price\":\"8\"},"
             + "{\"vc_item_no\":\"I2\",\"vc_barcode\":\"6902\",\"vc_unit\":\"包\",\"i_quantity\":\"1\",\"d_price_org\":\"9\",\"d_price\":\"9\"}";
 
-        // Job 4: a queued order becomes POS rows under SS00yyMMddNNNN, approved, confirmed and numbered back to the shop.
+        // A queued order becomes POS rows under SS00yyMMddNNNN, approved, confirmed and numbered back to the shop.
         [Fact]
         public void OnlineOrdersIntoThePos()
         {
@@ -85,7 +85,7 @@ namespace WeiShopClient.Tests
             }
         }
 
-        // Job 18: approved orders with a memo, not yet received, newer than the last sent, go to the shop once; while it can't be reached, they wait.
+        // Approved orders with a memo, not yet received, newer than the last sent, go to the shop once; while it can't be reached, they wait.
         [Fact]
         public void ShippedOrders()
         {
@@ -109,7 +109,7 @@ namespace WeiShopClient.Tests
             Assert.Contains("SS00SHIP3", Shop.CallsSince(mark));
         }
 
-        // Job 19: a receipt marks the POS order 确认收货 and is confirmed to the shop.
+        // A receipt marks the POS order 确认收货 and is confirmed to the shop.
         [Fact]
         public void ReceivedOrders()
         {
@@ -121,7 +121,7 @@ namespace WeiShopClient.Tests
             Assert.Contains("SynchOrderOK(vc_id=SS00RECV1)", Shop.CallsSince(mark));
         }
 
-        // Job 20: the keep-alive reaches the shop, or logs why not; the trial answer stops the thread and turns 同步商品/系统配置 off.
+        // The keep-alive reaches the shop, or logs why not; the trial answer stops the thread and turns 同步商品/系统配置 off.
         [Fact]
         public void KeepAliveAndTrialCheck()
         {

@@ -25,7 +25,7 @@ namespace WeiShopClient.Tests
             return Shop.CallsSince(mark);
         }
 
-        // Job 15: the purchase order and its rows deleted, "" answered.
+        // The purchase order and its rows deleted, "" answered.
         [Fact]
         public void DeleteADeliveryOrder()
         {
@@ -50,7 +50,7 @@ namespace WeiShopClient.Tests
             }
         }
 
-        // Job 16: a purchase order from the shop written under PO00yyMMddNNNN, answered and numbered back.
+        // A purchase order from the shop written under PO00yyMMddNNNN, answered and numbered back.
         [Fact]
         public void NewPurchaseOrder()
         {
@@ -67,7 +67,7 @@ namespace WeiShopClient.Tests
             Assert.Equal(2.5m, row["org_price"]);
         }
 
-        // Job 17: a quantity changed in the POS is sent back; an approved order is closed.
+        // A quantity changed in the POS is sent back; an approved order is closed.
         [Fact]
         public void PurchaseOrderAudit()
         {

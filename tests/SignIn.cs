@@ -7,7 +7,7 @@ namespace WeiShopClient.Tests
 {
     public class SignInTests
     {
-        // Job 1: settings read, encrypted enterprise ID shown, image folder and database logged, signed in, thread started.
+        // Settings read, encrypted enterprise ID shown, image folder and database logged, signed in, thread started.
         [Fact]
         public void StartAndSignIn()
         {
@@ -39,7 +39,7 @@ namespace WeiShopClient.Tests
             Assert.False(Shop.Field<Button>(form, "button2").Enabled);
         }
 
-        // Job 2: 修改, paste an enterprise ID, 保存: saved, read back and signed in again; a string that does not decrypt saves nothing.
+        // 修改, paste an enterprise ID, 保存: saved, read back and signed in again; a string that does not decrypt saves nothing.
         [Fact]
         public void ChangeTheEnterpriseId()
         {
@@ -71,7 +71,7 @@ namespace WeiShopClient.Tests
             Assert.Contains("WBSLogin(sCompanyNo=C001, sPsd=123456)", Shop.CallsSince(mark));
         }
 
-        // Job 3: 系统配置 shows the database settings, saves them, and the client then uses them.
+        // 系统配置 shows the database settings, saves them, and the client then uses them.
         [Fact]
         public void SystemConfiguration()
         {

@@ -18,7 +18,7 @@ namespace WeiShopClient.Tests
             return Shop.CallsSince(mark);
         }
 
-        // Job 21: pictures, goods with their pictures' paths, and top classes go up; the buttons come back on.
+        // Pictures, goods with their pictures' paths, and top classes go up; the buttons come back on.
         [Fact]
         public void GoodsUpload()
         {
