@@ -72,7 +72,6 @@ namespace WeiShopClient
                 Process p = ps[i];
                 if (p.MainWindowHandle != IntPtr.Zero)
                 {
-                    string psName = p.ToString();
                     if (p.ToString().IndexOf("WeiShopClient") >= 0)
                     {
                         MessageBox.Show("客户端已运行！");
@@ -454,8 +453,6 @@ namespace WeiShopClient
                         con.Close();
                         dss = ForamtJosn(dss);
 
-                        DataTable dt = dss.Tables[0];
-
                         if (i == (page-1))
                         {
                             Program.MyLogP.WriteLog(0, "上传" + (500 * i + 1) + "到" + mainRow + "商品数据，数据上传中！请稍等。。。");
@@ -620,7 +617,6 @@ namespace WeiShopClient
 
         private DataSet ForamtJosn(DataSet ds)
         {
-            int dNum = 0;
             //遍历指定文件夹下的所有后缀名为.jpg的文件   
             string path = Program.SY_PATH;
             bool is_exists = Directory.Exists(path);
@@ -646,7 +642,6 @@ namespace WeiShopClient
             //遍历DataSet数据，将相应数据转为json结构
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                dNum += 1;
                 Regex r = new Regex("(?<=/" + Regex.Escape(dr["item_barcode"].ToString()) + "_).\\d*");
                 var results = r.Matches(IMGNAME);
                 int num = -1;
@@ -846,7 +841,6 @@ namespace WeiShopClient
                 AddCookie(ref ws);
                 ws.SynchOrder(ref ds, ref ds_rows);
 
-                int i = 0;
                 int SheetFlow = 1;
                 long returnValue = 1;
                 long returnValueFile = -1;
@@ -887,7 +881,6 @@ namespace WeiShopClient
                     {
                         Program.MyLogP.WriteLog(0, " 同步订单号：" + mrow["vc_id"].ToString());
                     }
-                    i++;
                     if (ds_rows.Tables[mrow["vc_id"].ToString()] != null)
                     {
                         if (ds_rows.Tables[mrow["vc_id"].ToString()].Rows.Count > 0)
@@ -1407,7 +1400,6 @@ namespace WeiShopClient
                                 JArray accept_JA_footer = JArray.Parse(accept_JO["footer"].ToString());
 
 
-                                JObject zbjo = null;
                                 string index_updateRow = "";
                                 string index_haveRows = "";
                                 decimal send_amout_footer = 0;
@@ -1454,7 +1446,6 @@ namespace WeiShopClient
                                 {
                                     Program.MyLogP.WriteLog(0, " 采购数量修改");
                                     index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            
-                                    zbjo = new JObject(new JProperty("updateRow", index_updateRow));
 
 
                                     //修改明细表的返回数据
@@ -1485,7 +1476,6 @@ namespace WeiShopClient
                                 {
                                     Program.MyLogP.WriteLog(0, " 采购数量删除了部分");
                                     index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            
-                                    zbjo = new JObject(new JProperty("updateRow", index_updateRow));
 
 
                                     //修改明细表的返回数据
@@ -1516,7 +1506,6 @@ namespace WeiShopClient
                                 {
                                     Program.MyLogP.WriteLog(0, " 采购数量删除了部分 采购数量修改");
                                     index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            
-                                    zbjo = new JObject(new JProperty("updateRow", index_updateRow));
 
 
                                     //修改明细表的返回数据
@@ -1549,7 +1538,6 @@ namespace WeiShopClient
                                     {
                                         Program.MyLogP.WriteLog(0, " 采购数量修改");
                                         index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            
-                                        zbjo = new JObject(new JProperty("updateRow", index_updateRow));
 
 
                                         //修改明细表的返回数据
@@ -1579,7 +1567,6 @@ namespace WeiShopClient
                                     {
                                         Program.MyLogP.WriteLog(0, " 采购数量删除了部分");
                                         index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            
-                                        zbjo = new JObject(new JProperty("updateRow", index_updateRow));
 
 
                                         //修改明细表的返回数据
@@ -1610,7 +1597,6 @@ namespace WeiShopClient
                                     {
                                         Program.MyLogP.WriteLog(0, " 采购数量删除了部分 采购数量修改");
                                         index_updateRow = index_updateRow.TrimEnd(',');//[0,1,2] ，去掉最后的符号                            
-                                        zbjo = new JObject(new JProperty("updateRow", index_updateRow));
 
 
                                         //修改明细表的返回数据
